@@ -58,6 +58,9 @@ namespace DataSpiderTrigger
             thread.Join();
         }
 
+        /// <summary>
+        /// 実行要求を受信し、実行結果をセッションIDのバッファへ送信します。
+        /// </summary>
         private void Run()
         {
             while (true)

@@ -203,7 +203,9 @@ namespace Microsoft.ServiceBus
             }
         }
 
-        // バッファを探し、使用時刻を更新します。ないか期限切れならEndpointNotFoundExceptionです。
+        /// <summary>
+        /// バッファを探し、使用時刻を更新します。ないか期限切れならEndpointNotFoundExceptionです。
+        /// </summary>
         private Buffer Find()
         {
             Buffer buffer;
@@ -220,7 +222,9 @@ namespace Microsoft.ServiceBus
             return buffer;
         }
 
-        // 期限まで表の変化を待ちます。期限を過ぎていればfalseです。
+        /// <summary>
+        /// 期限まで表の変化を待ちます。期限を過ぎていればfalseです。
+        /// </summary>
         private static bool Wait(DateTime deadline)
         {
             TimeSpan remaining = deadline - DateTime.UtcNow;
