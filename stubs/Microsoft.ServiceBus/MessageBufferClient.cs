@@ -154,10 +154,11 @@ namespace Microsoft.ServiceBus
         public void Send(Message message, TimeSpan timeout)
         {
             DateTime deadline = DateTime.UtcNow + timeout;
+            // 送信と同じく、失敗してもメッセージは読み終えた状態になります
+            MessageBuffer copy = message.CreateBufferedCopy(Int32.MaxValue);
             lock (Buffers)
             {
                 Buffer buffer;
-                // メッセージを読む前に確認します（失敗した同じメッセージが再送されるため）
                 while ((buffer = Find()).Messages.Count >= buffer.Policy.MaxMessageCount)
                 {
                     if (!Wait(deadline))
@@ -165,7 +166,7 @@ namespace Microsoft.ServiceBus
                         throw new TimeoutException("The message buffer is full: " + address);
                     }
                 }
-                buffer.Messages.Enqueue(message.CreateBufferedCopy(Int32.MaxValue));
+                buffer.Messages.Enqueue(copy);
                 Monitor.PulseAll(Buffers);
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
 using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
@@ -48,11 +49,33 @@ namespace Sollador.DataSpider.Service.Tests
         }
 
         [Fact]
+        public void SendIsRetriedUntilSendRetryTimes()
+        {
+            // 空きのないトリガーのバッファ。1.5秒後に空く
+            Uri address = ServiceBusEnvironment.CreateServiceUri("https", Namespace, "busy");
+            MessageBufferClient buffer = MessageBufferClient.CreateMessageBuffer(new TransportClientEndpointBehavior(), address, new MessageBufferPolicy { MaxMessageCount = 1 });
+            buffer.Send(Message.CreateMessage(MessageVersion.Default, String.Empty, "filler"), TimeSpan.Zero);
+            new Thread(() => { Thread.Sleep(1500); buffer.Retrieve(TimeSpan.Zero).Close(); }).Start();
+
+            AppFabricTriggerService service = new AppFabricTriggerService(Namespace, "busy", "owner", "secret");
+            service.SendTimeoutSec = 1;
+            service.SendRetryTimes = 1;
+            service.RetrieveTimeoutSec = 1;
+            service.RetrieveRetryTimes = 0;
+            // 再送した要求はトリガーに届き、応答がないため受信がタイムアウトする
+            Assert.Throws<TimeoutException>(() => service.Execute());
+            using (Message request = buffer.Retrieve(TimeSpan.Zero))
+            {
+                Assert.Equal("executionRequest", XElement.Parse(request.GetBody<String>()).Name.LocalName);
+            }
+        }
+
+        [Fact]
         public void ExecuteReturnsParamsAsTypedResults()
         {
             DateTime date = new DateTime(2026, 12, 11, 10, 20, 30, 123);
             XmlDocument document = new XmlDocument();
-            document.LoadXml("<order id=\"7\">Tea &amp; cake</order>");
+            document.LoadXml("<order id=\"7\">Tea &amp; cake &lt; 5</order>");
             String sentDate = null;
             ExecutionResponse response = Execute("echo", parameters =>
             {
@@ -60,7 +83,7 @@ namespace Sollador.DataSpider.Service.Tests
                 return Echo(parameters);
             }, service =>
             {
-                service.PutParam("text", "& < > ' \"");
+                service.PutParam("text", "& < > ' \" &lt;");
                 service.PutParam("none", (String)null);
                 service.PutParam("count", -42);
                 service.PutParam("price", 1234.5m);
@@ -76,7 +99,7 @@ namespace Sollador.DataSpider.Service.Tests
             Assert.Equal(0, response.ExitStatus);
             Assert.True(response.Succeeded);
             Assert.Null(response.Failure);
-            Assert.Equal("& < > ' \"", response.Results["text"]);
+            Assert.Equal("& < > ' \" &lt;", response.Results["text"]);
             Assert.Null(response.Results["none"]);
             Assert.Equal(-42, response.Results["count"]);
             Assert.Equal(1234.5m, response.Results["price"]);

@@ -286,35 +286,36 @@ namespace Sollador.DataSpider.Service
         /// <param name="sendMessageDoc">送信するメッセージです。</param>
         private void SendMessageToTrigger(MessageBufferClient sendClient, XDocument sendMessageDoc)
         {
-            //WCFプログラミングモデルの標準の仕組みで作成したメッセージを送信します。
-            using (Message sendMessage = Message.CreateMessage(MessageVersion.Default,
-                string.Empty, sendMessageDoc.ToString()))
+            // リトライを考慮して送信
+            bool isSuccess = false;
+            int sendFailedCount = 0;
+            while (!isSuccess)
             {
-                // リトライを考慮して送信
-                bool isSuccess = false;
-                int sendFailedCount = 0;
-                while (!isSuccess)
+                try
                 {
-                    try
+                    //WCFプログラミングモデルの標準の仕組みで作成したメッセージを送信します。
+                    // 送信したメッセージは再送できないため、送信ごとに作成します。
+                    using (Message sendMessage = Message.CreateMessage(MessageVersion.Default,
+                        string.Empty, sendMessageDoc.ToString()))
                     {
                         // Send the message and wait up to the send timeout for the MessageBuffer to accept the message.
                         // If you receive an exception it is likely that the internet is not available or the
                         // AppFabric endpoint could not be contacted in the allotted time.
                         sendClient.Send(sendMessage, new TimeSpan(0, 0, sendTimeoutSec));
-                        isSuccess = true;
                     }
-                    catch (Exception exception)
+                    isSuccess = true;
+                }
+                catch (Exception exception)
+                {
+                    // リトライの回数によって可能性：
+                    // ネットワークエラー
+                    // ServiceBus側でメッセージバッファが破棄された
+                    // 既存バッファの待ち超過（未受信の送信メッセージが10になった状態で送信）
+                    sendFailedCount++;
+                    if (sendFailedCount > sendRetryTimes)
                     {
-                        // リトライの回数によって可能性：
-                        // ネットワークエラー
-                        // ServiceBus側でメッセージバッファが破棄された
-                        // 既存バッファの待ち超過（未受信の送信メッセージが10になった状態で送信）
-                        sendFailedCount++;
-                        if (sendFailedCount > sendRetryTimes)
-                        {
-                            // リトライ回数を超過した場合は送信を諦める
-                            throw exception;
-                        }
+                        // リトライ回数を超過した場合は送信を諦める
+                        throw exception;
                     }
                 }
             }

@@ -157,11 +157,12 @@ namespace Sollador.DataSpider.Service
             /// <returns>アンエスケープ処理した文字列を返却します。</returns>
             protected String Unescape(String xml)
             {
-                xml = xml.Replace("&amp;", "&");
                 xml = xml.Replace("&lt;", "<");
                 xml = xml.Replace("&gt;", ">");
                 xml = xml.Replace("&apos;", "'");
                 xml = xml.Replace("&quot;", "\"");
+                // "&amp;"は最後に戻します（先に戻すと"&amp;lt;"が"<"になるため）
+                xml = xml.Replace("&amp;", "&");
                 return xml;
             }
         }
