@@ -286,7 +286,7 @@ namespace Sollador.DataSpider.Service
             public override Object Deserialize(String value)
             {
                 char[] charArray = value.ToCharArray();
-                return Convert.FromBase64CharArray(value.ToCharArray(), 0, charArray.Length);
+                return Convert.FromBase64CharArray(charArray, 0, charArray.Length);
             }
         }
         

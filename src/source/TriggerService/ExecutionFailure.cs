@@ -27,7 +27,6 @@ namespace Sollador.DataSpider.Service
             this.type = type;
             this.message = message;
             this.detail = detail;
-            this.type = type;
             this.id = id;
             this.nextId = nextId;
         }

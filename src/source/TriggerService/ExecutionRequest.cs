@@ -88,8 +88,7 @@ namespace Sollador.DataSpider.Service
             executionRequestNode.Add(bodyNode);
 
             XDeclaration declaration = new XDeclaration("1.0", "utf-8", "yes");
-            XDocument xddocument = new XDocument(declaration, executionRequestNode);
-            return xddocument;
+            return new XDocument(declaration, executionRequestNode);
         }
     }
 }
