@@ -15,13 +15,13 @@ namespace Sollador.DataSpider.Service
         private const string SessionIdNodeName = "sessionId";
         private const string BodyNodePath = "/executionResponse/body";
         private const string ExitStatusNodeName = "exitStatus";
-        private const string SuccceededNodeName = "succeeded";
-        private const string FailuerNodePathFromBody = "failures/failure";
-        private const string FailuerTypeNodeName = "type";
-        private const string FailuerMessageNodeName = "message";
-        private const string FailuerDetailNodeName = "detail";
-        private const string FailuerIdAttrName = "id";
-        private const string FailuerNextIdNodeName = "nextId";
+        private const string SucceededNodeName = "succeeded";
+        private const string FailureNodePathFromBody = "failures/failure";
+        private const string FailureTypeNodeName = "type";
+        private const string FailureMessageNodeName = "message";
+        private const string FailureDetailNodeName = "detail";
+        private const string FailureIdAttrName = "id";
+        private const string FailureNextIdAttrName = "nextId";
         private const string ResultNodePathFromBody = "results/result";
         private const string ResultKeyAttrName = "key";
         private const string ResultTypeAttrName = "type";
@@ -151,20 +151,20 @@ namespace Sollador.DataSpider.Service
             String exitStatusString = bodyNode.SelectSingleNode(ExitStatusNodeName).InnerText;
             instance.exitStatus = Int32.Parse(exitStatusString);
             // 成功/失敗を取得
-            String succeededString = bodyNode.SelectSingleNode(SuccceededNodeName).InnerText;
+            String succeededString = bodyNode.SelectSingleNode(SucceededNodeName).InnerText;
             instance.succeeded = Boolean.Parse(succeededString);
 
             // 失敗情報を取得
-            XmlNodeList failureNodeList = bodyNode.SelectNodes(FailuerNodePathFromBody);
+            XmlNodeList failureNodeList = bodyNode.SelectNodes(FailureNodePathFromBody);
             ExecutionFailure firstFailure = null;
             Dictionary<String, ExecutionFailure> failureTable = new Dictionary<String, ExecutionFailure>();
             foreach (XmlNode failureNode in failureNodeList)
             {
-                String type = failureNode.SelectSingleNode(FailuerTypeNodeName).InnerText;
-                String message = failureNode.SelectSingleNode(FailuerMessageNodeName).InnerText;
-                String detail = failureNode.SelectSingleNode(FailuerDetailNodeName).InnerText;
-                String id = failureNode.SelectSingleNode("@" + FailuerIdAttrName).Value;
-                XmlNode nextIdNode = failureNode.SelectSingleNode("@" + FailuerNextIdNodeName);
+                String type = failureNode.SelectSingleNode(FailureTypeNodeName).InnerText;
+                String message = failureNode.SelectSingleNode(FailureMessageNodeName).InnerText;
+                String detail = failureNode.SelectSingleNode(FailureDetailNodeName).InnerText;
+                String id = failureNode.SelectSingleNode("@" + FailureIdAttrName).Value;
+                XmlNode nextIdNode = failureNode.SelectSingleNode("@" + FailureNextIdAttrName);
                 String nextId = "";
                 if (nextIdNode != null)
                 {
